@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.ServiceProcess;
 using System.Runtime.InteropServices;
 using System.Resources;
-using SocketHttpListener.Net;
 using System.Management;
 using System.Runtime.Serialization.Json;
 using System.IO.Pipes;
