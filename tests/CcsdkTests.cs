@@ -33,11 +33,21 @@ namespace Tests
             Directory.Delete(data, true);
         }
 
-        void Init(string udid = "udid-1")
+        void Init(string udid = "udid-1", bool isEN = true)
         {
-            form = new Form();
-            IntPtr handle = form.Handle;
-            Assert.True(ccsdk.init(form, "Windows", "test-pc", udid, "1.0", true, (d, u, r) => { download = d; upload = u; alive = r; }));
+            if (form == null)
+            {
+                form = new Form();
+                IntPtr handle = form.Handle;
+            }
+            Assert.True(ccsdk.init(form, "Windows", "test-pc", udid, "1.0", isEN, (d, u, r) => { download = d; upload = u; alive = r; }));
+        }
+
+        /// <summary>The last code that the stand-in "sent" to a phone or user.</summary>
+        string Outbox(string to)
+        {
+            string line = Array.FindLast(File.ReadAllLines(Path.Combine(data, "outbox")), l => l.StartsWith(to + "\t"));
+            return line.Split('\t')[1];
         }
 
         string Login(string username, string password)
@@ -123,6 +133,76 @@ namespace Tests
             Assert.False(ccsdk.MakeAlive());
             ccsdk.Wakeup();
             Assert.True(ccsdk.MakeAlive());
+        }
+
+        [Fact]
+        public void SignUp()
+        {
+            Init();
+            bool ok = false;
+            ccsdk.sendSignupCode("staff", "13800000000", r => ok = r);
+            Assert.True(ok);
+            ccsdk.checkSignupCode("staff", "13800000000", "wrong", r => ok = r);
+            Assert.False(ok);
+            ccsdk.checkSignupCode("staff", "13800000000", Outbox("13800000000"), r => ok = r);
+            Assert.True(ok);
+            ccsdk.signup("staff", "13800000000", "password2", "Bob", "sales", r => ok = r);
+            Assert.True(ok);
+            Assert.NotNull(Login("13800000000", "password2"));
+            ccsdk.signup("staff", "13800000000", "password2", "Bob", "sales", r => ok = r);
+            Assert.False(ok);
+        }
+
+        [Fact]
+        public void PasswordReset()
+        {
+            Init();
+            bool ok = true;
+            ccsdk.sendResetPasswordCode("nobody", r => ok = r);
+            Assert.False(ok);
+            ccsdk.sendResetPasswordCode("alice", r => ok = r);
+            ccsdk.checkResetPasswordCode("alice", Outbox("alice"), r => ok = r);
+            Assert.True(ok);
+            ccsdk.setNewPassword("alice", "short", r => ok = r);
+            Assert.False(ok);
+            Assert.NotNull(Login("alice", "password1"));
+            ccsdk.setNewPassword("alice", "password9", r => ok = r);
+            Assert.True(ok);
+            Assert.NotNull(Login("alice", "password9"));
+        }
+
+        [Fact]
+        public void TooSimplePasswordIsRefusedInChinese()
+        {
+            Init(isEN: false);
+            bool ok = true;
+            ccsdk.sendResetPasswordCode("alice", r => ok = r);
+            ccsdk.checkResetPasswordCode("alice", Outbox("alice"), r => ok = r);
+            ccsdk.setNewPassword("alice", "short", r => ok = r);
+            Assert.False(ok);
+        }
+
+        [Fact]
+        public void Devices()
+        {
+            Init("udid-1");
+            Login("alice", "password1");
+            ccsdk.destory();
+            Init("udid-2");
+            ccsdk.setDeviceKey("key-2");
+            Login("alice", "password1");
+            string list = null;
+            ccsdk.getDevices(r => list = r);
+            Assert.Contains("\"udid\":\"udid-1\"", list);
+            Assert.Contains("\"udid\":\"udid-2\",\"name\":\"test-pc\",\"platform\":\"Windows\",\"key\":\"key-2\"", list);
+
+            bool ok = false;
+            ccsdk.deleteDevice("udid-1", r => ok = r);
+            Assert.True(ok);
+            ccsdk.getDevices(r => list = r);
+            Assert.DoesNotContain("udid-1", list);
+            ccsdk.deleteDevice("unknown", r => ok = r);
+            Assert.False(ok);
         }
     }
 }

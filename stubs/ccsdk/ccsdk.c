@@ -123,6 +123,27 @@ static unsigned rnd(void)
     return v;
 }
 
+static int has_account(const char *username)
+{
+    table_t a = load("accounts");
+    int ret = find(&a, 0, username, -1, NULL) != NULL;
+    free(a.row);
+    return ret;
+}
+
+/* "Sends" a new 6-digit code by appending it to the outbox. */
+static void send_code(const char *to)
+{
+    char p[1024];
+    path(p, "outbox");
+    FILE *f = fopen(p, "a");
+    if (f) {
+        fprintf(f, "%s\t%06u\n", to, rnd() % 1000000);
+        fclose(f);
+    }
+}
+
+
 static void fail(sdk_t *s, const char *en, const char *zh) { copy(s->error, s->is_en ? en : zh); }
 
 /* Appends s to out as a JSON string. */
@@ -333,4 +354,134 @@ int ccWakeup(sdk_t *s)
 {
     s->hibernating = 0;
     return 1;
+}
+
+void ccSendSignupCode(sdk_t *s, const char *groupname, const char *phone, void *user_data, bool_cb callback)
+{
+    *s->error = 0;
+    if (has_account(phone))
+        fail(s, "This phone number is already registered", "该手机号已注册");
+    else
+        send_code(phone);
+    callback(user_data, !*s->error);
+}
+
+/* Notes in checked whose code was checked, when code is the last one sent to them. */
+static void check_code(sdk_t *s, char *checked, const char *to, const char *code, void *user_data, bool_cb callback)
+{
+    *s->error = 0;
+    table_t o = load("outbox");
+    row_t *r = find(&o, 0, to, -1, NULL);
+    if (r && !strcmp(r->col[1], code))
+        copy(checked, to);
+    else
+        fail(s, "Wrong verification code", "验证码错误");
+    free(o.row);
+    callback(user_data, !*s->error);
+}
+
+void ccCheckSignupCode(sdk_t *s, const char *groupname, const char *phone, const char *code, void *user_data, bool_cb callback)
+{
+    check_code(s, s->signup_phone, phone, code, user_data, callback);
+}
+
+void ccSignup(sdk_t *s, const char *groupname, const char *phone, const char *password, const char *name, const char *comment, void *user_data, bool_cb callback)
+{
+    *s->error = 0;
+    if (strcmp(s->signup_phone, phone))
+        fail(s, "The verification code has not been checked", "验证码未验证");
+    else if (has_account(phone))
+        fail(s, "This phone number is already registered", "该手机号已注册");
+    else {
+        table_t a = load("accounts");
+        row_t *r = add(&a);
+        copy(r->col[0], phone);
+        copy(r->col[1], password);
+        copy(r->col[3], groupname);
+        copy(r->col[4], name);
+        copy(r->col[5], comment);
+        store("accounts", &a);
+    }
+    callback(user_data, !*s->error);
+}
+
+void ccSendResetPasswordCode(sdk_t *s, const char *username, void *user_data, bool_cb callback)
+{
+    *s->error = 0;
+    if (has_account(username))
+        send_code(username);
+    else
+        fail(s, "User does not exist", "用户不存在");
+    callback(user_data, !*s->error);
+}
+
+void ccCheckResetPasswordCode(sdk_t *s, const char *username, const char *code, void *user_data, bool_cb callback)
+{
+    check_code(s, s->reset_user, username, code, user_data, callback);
+}
+
+/* A password that is too simple is refused with an error but a reply of 1, as the service does. */
+void ccSetNewPassword(sdk_t *s, const char *username, const char *password, void *user_data, bool_cb callback)
+{
+    *s->error = 0;
+    if (strcmp(s->reset_user, username)) {
+        fail(s, "The verification code has not been checked", "验证码未验证");
+        callback(user_data, 0);
+        return;
+    }
+    if (strlen(password) < 8)
+        fail(s, "Password is too simple", "密码太简单");
+    else {
+        table_t a = load("accounts");
+        row_t *r = find(&a, 0, username, -1, NULL);
+        if (r)
+            copy(r->col[1], password);
+        store("accounts", &a);
+        *s->reset_user = 0;
+    }
+    callback(user_data, 1);
+}
+
+void ccGetDevices(sdk_t *s, void *user_data, reply_cb callback)
+{
+    *s->error = 0;
+    if (!*s->user) {
+        fail(s, "Not signed in", "未登录");
+        callback(user_data, NULL, 0);
+        return;
+    }
+    table_t d = load("devices");
+    char *out = calloc(d.n + 1, 8192);
+    strcpy(out, "[");
+    for (int i = 0; i < d.n; i++) {
+        row_t *r = &d.row[i];
+        if (strcmp(r->col[0], s->user))
+            continue;
+        strcat(out, out[1] ? ",{\"udid\":" : "{\"udid\":");
+        json(out, r->col[1]);
+        strcat(out, ",\"name\":");
+        json(out, r->col[2]);
+        strcat(out, ",\"platform\":");
+        json(out, r->col[3]);
+        strcat(out, ",\"key\":");
+        json(out, r->col[4]);
+        strcat(out, strcmp(r->col[1], s->udid) ? ",\"current\":false}" : ",\"current\":true}");
+    }
+    strcat(out, "]");
+    free(d.row);
+    callback(user_data, out, strlen(out));
+    free(out);
+}
+
+void ccDeleteDevice(sdk_t *s, const char *udid, void *user_data, bool_cb callback)
+{
+    *s->error = 0;
+    table_t d = load("devices");
+    row_t *r = find(&d, 0, s->user, 1, udid);
+    if (r)
+        drop(&d, r);
+    else
+        fail(s, "Device does not exist", "设备不存在");
+    store("devices", &d);
+    callback(user_data, r != NULL);
 }
