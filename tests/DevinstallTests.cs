@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -38,9 +39,10 @@ namespace Tests
             psi.EnvironmentVariables["PATH"] = bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
             using (Process process = Process.Start(psi))
             {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(60000))
+                    process.Kill();
+                return output.Result;
             }
         }
 
@@ -66,6 +68,17 @@ namespace Tests
             Assert.EndsWith("Successful!\n", Run(bin, "remove", "utun"));
             Assert.Empty(Adapters("utun"));
             Assert.EndsWith("Has been removed!\n", Run(bin, "remove", "utun"));
+        }
+
+        [Fact]
+        public void ALongToolOutputDoesNotHangInstallOrRemove()
+        {
+            string devcon = Path.Combine(registry, "devcon.exe");
+            File.WriteAllText(devcon, "#!/bin/sh\nhead -c 1000000 /dev/zero\nhead -c 1000000 /dev/zero >&2\nexec mono \"" + Path.Combine(bin, "devcon.exe") + "\" \"$@\"\n");
+            Process.Start("chmod", "+x \"" + devcon + "\"").WaitForExit();
+            File.Copy(Path.Combine(bin, "OemVista.inf"), Path.Combine(registry, "OemVista.inf"));
+            Assert.EndsWith("Successful!\n", Run(registry, "install", "utun"));
+            Assert.EndsWith("Successful!\n", Run(registry, "remove", "utun"));
         }
 
         [Fact]

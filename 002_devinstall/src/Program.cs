@@ -19,20 +19,23 @@ namespace devinstall
 		foreach( string key in keys)
 		{
 			try {
-				RegistryKey kh = rk.OpenSubKey (key , false);
-				object oid = kh.GetValue ("ComponentId");
-				if(oid != null)
+				using (RegistryKey kh = rk.OpenSubKey (key , false))
 				{
-					// The match is exact and case-sensitive; the first matching subkey wins.
-					if(oid.ToString () == id)
+					object oid = kh.GetValue ("ComponentId");
+					if(oid != null)
 					{
-						device_guid = kh.GetValue("NetCfgInstanceId").ToString ();
-						break;
+						// The match is exact and case-sensitive; the first matching subkey wins.
+						if(oid.ToString () == id)
+						{
+							device_guid = kh.GetValue("NetCfgInstanceId").ToString ();
+							break;
+						}
 					}
 				}
 			} catch{
 			}	
 		}
+		rk.Close ();
 		return device_guid;
         }
 
@@ -79,9 +82,13 @@ namespace devinstall
                     };
                     Process process = new Process() { StartInfo = psi };
                     process.Start();
+                    // The tool's output is drained, unread, so a full pipe cannot block it.
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     // Waiting for exit is required because the registry is checked again straight
                     // away to decide the result.
                     process.WaitForExit();
+                    process.Close();
 
                     // Success is judged from the registry, not from the tool's exit code or
                     // output.
@@ -110,7 +117,10 @@ namespace devinstall
                     };
                     Process process = new Process() { StartInfo = psi };
                     process.Start();
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
                     process.WaitForExit();
+                    process.Close();
 
                     if (GetDeviceGuid(id) != null)
                         Console.WriteLine("Error!");
