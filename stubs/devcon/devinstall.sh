@@ -7,7 +7,7 @@ set -e
 here=$(cd "$(dirname "$0")" && pwd)
 out="$here/bin/run"
 dotnet build -nologo -v q "$here/devcon.csproj" -o "$out" >/dev/null
-dotnet build -nologo -v q "$here/../../002_devinstall/devinstall.csproj" -o "$out" >/dev/null
+dotnet build -nologo -v q "$here/../../devinstall/devinstall.csproj" -o "$out" >/dev/null
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$HOME/.mono/registry}"
 mkdir -p "$MONO_REGISTRY_PATH/LocalMachine/system/currentcontrolset/control/class/{4d36e972-e325-11ce-bfc1-08002be10318}"
 cd "$out"
