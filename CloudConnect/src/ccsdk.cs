@@ -34,7 +34,7 @@ namespace CloudConnect
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void BoolCallbackDelegate(IntPtr user_data, bool ret_data);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void UUUCallbackDelegate(IntPtr user_data, UInt64 download , UInt64 upload, UInt16 r);
+        private delegate void KeepaliveCallbackDelegate(IntPtr user_data, UInt64 download , UInt64 upload, UInt16 r);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private delegate void VoidCallbackDelegate(IntPtr user_data);
 
@@ -214,7 +214,7 @@ namespace CloudConnect
             }
             catch (Exception) { }
         }
-        private static UUUCallbackDelegate keepalive_cb = keepalive_callback;
+        private static KeepaliveCallbackDelegate keepalive_cb = keepalive_callback;
 
         /// <summary>
         /// Must run before any other member, because every callback uses form and every native call
@@ -232,12 +232,12 @@ namespace CloudConnect
             // The handle and the static field both keep this delegate reachable, because the
             // library may call the pointer for as long as the SDK lives. The handle is never
             // freed, so the delegate stays rooted for the whole process lifetime.
-            GCHandle m_handle = GCHandle.Alloc(keepalive_cb);
-            IntPtr _go = Marshal.GetFunctionPointerForDelegate<UUUCallbackDelegate>(keepalive_cb);
-            sdk = Environment.Is64BitProcess ? Api64.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _go) : Api32.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _go);
+            GCHandle.Alloc(keepalive_cb);
+            IntPtr _cb = Marshal.GetFunctionPointerForDelegate<KeepaliveCallbackDelegate>(keepalive_cb);
+            sdk = Environment.Is64BitProcess ? Api64.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _cb) : Api32.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _cb);
             // A null handle from the first attempt is retried once with the same arguments.
             if (sdk == IntPtr.Zero) {
-                sdk = Environment.Is64BitProcess ? Api64.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _go) : Api32.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _go);
+                sdk = Environment.Is64BitProcess ? Api64.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _cb) : Api32.ccCreateSDK(_platform, _devicename, _udid, _version, isEN, IntPtr.Zero, _cb);
             }
             if (sdk == IntPtr.Zero)
                 ret = false;
@@ -693,10 +693,10 @@ namespace CloudConnect
                 _setNewPassword_callback(ret);
             }));
         }
-        public static void setNewPassword(string groupname , string password , Action<bool> callback)
+        public static void setNewPassword(string username , string password , Action<bool> callback)
         {
             _setNewPassword_callback = callback;
-            IntPtr _name = StringToHGlobal(groupname);
+            IntPtr _name = StringToHGlobal(username);
             IntPtr _password = StringToHGlobal(password);
             IntPtr _cb = Marshal.GetFunctionPointerForDelegate<BoolCallbackDelegate>(setNewPassword_cb);
             if (Environment.Is64BitProcess)
